@@ -287,7 +287,7 @@ namespace AssetBrowser
             BuildVFXList();
 
             // A failed patch is logged and loading goes on, so every other mode still works.
-            try { new Harmony(GUID).PatchAll(typeof(Projectile_Shoot_KeepAlive)); }
+            try { new Harmony(GUID).CreateClassProcessor(typeof(Projectile_Shoot_KeepAlive)).Patch(); }
             catch (Exception e) { Log.LogError("Harmony patching failed - projectile previews will not fly: " + e); }
 
             Log.LogMessage(NAME + " " + VERSION
