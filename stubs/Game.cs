@@ -256,7 +256,7 @@ public static class PhotonNetwork
     }
 }
 
-public class Effect : MonoBehaviour
+public abstract class Effect : MonoBehaviour
 {
     public enum SyncTypes { NoSync }
 
@@ -267,12 +267,10 @@ public class Effect : MonoBehaviour
         m_parentTransform = parentTransform;
     }
 
-    public virtual void Affect(Character target)
-    {
-    }
+    public abstract void Affect(Character target);
 }
 
-public class Shooter : Effect
+public abstract class Shooter : Effect
 {
     public enum CastPositionType { Default }
     public enum TargetTypes { LocalSelf }
@@ -291,14 +289,11 @@ public class Shooter : Effect
 public class ShootBlast : Shooter
 {
     public Blast BaseBlast;
-    public float Radius;
     public float BlastLifespan;
 
     public override void Affect(Character target)
     {
-        Blast blast = ShootCopy(BaseBlast.gameObject).GetComponent<Blast>();
-        blast.Radius = Radius;
-        blast.Explode(BlastLifespan);
+        ShootCopy(BaseBlast.gameObject).GetComponent<Blast>().Explode(BlastLifespan);
     }
 }
 
@@ -354,7 +349,6 @@ public class Projectile : MonoBehaviour
 
 public class Blast : MonoBehaviour
 {
-    public float Radius;
     private float m_endTime;
 
     public void Explode(float lifespan)

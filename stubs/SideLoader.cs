@@ -100,7 +100,6 @@ namespace SideLoader
             base.ApplyToComponent(component);
             var shootBlast = (ShootBlast)component;
             shootBlast.BaseBlast = GetBlastPrefab(BaseBlast).GetComponent<Blast>();
-            shootBlast.Radius = Radius;
             shootBlast.BlastLifespan = BlastLifespan;
         }
     }
