@@ -1,9 +1,3 @@
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
-using SideLoader;
-using UnityEngine;
-
 namespace AssetBrowser
 {
     /// <summary>
