@@ -1161,12 +1161,12 @@ namespace AssetBrowser
             string message = "[" + (m_vfxIndex + 1) + "/" + m_vfxList.Count + "] " + prefab;
 
             var player = LocalPlayer();
-            var copyOfPrefab = SL_PlayVFX.GetVfxSystem(prefab);
+            var vfxPrefab = SL_PlayVFX.GetVfxSystem(prefab);
             // With no player but a prefab found, nothing is instantiated and the message is still
             // shown.
-            if (player && copyOfPrefab != null)
+            if (player && vfxPrefab != null)
             {
-                m_vfxInstance = UnityEngine.Object.Instantiate(copyOfPrefab);
+                m_vfxInstance = UnityEngine.Object.Instantiate(vfxPrefab);
                 m_vfxInstance.transform.SetParent(player.transform);
                 // The local transform is reset before the configured offset is applied, so the
                 // offset is taken from the player's origin.
@@ -1184,7 +1184,7 @@ namespace AssetBrowser
                 }
                 vfxSystem.Play(player, null);
             }
-            else if (copyOfPrefab == null)
+            else if (vfxPrefab == null)
             {
                 Log.LogMessage(message + "  (prefab not found)");
                 return;
